@@ -24,10 +24,16 @@ namespace Asgard2Updater {
                 }
             } while(!done);
 
-            System.Diagnostics.Process.Start(String.Format("{0}\\Asgard3.exe", Environment.CurrentDirectory));
+            lock(updateTimer) {
+                updateTimer.Stop();
+                System.Diagnostics.Process.Start(String.Format("{0}\\Asgard3.exe", Environment.CurrentDirectory));
+            }
         }
 
         static void updateTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
+            if(!System.Threading.Monitor.TryEnter(updateTimer)) {
+                return;
+            }
             updateTimer.Stop();
             try {
                 List<string> files_to_update = new List<string>();
@@ -59,6 +65,8 @@ namespace Asgard2Updater {
                 IsComplete = true;
             } catch {
                 updateTimer.Start();
+            } finally {
+                System.Threading.Monitor.Exit(updateTimer);
             }
         }
         private static void CheckForUpdate(string filename) {
@@ -73,14 +81,9 @@ namespace Asgard2Updater {
 
                 using(HttpWebResponse response = request.GetResponse() as HttpWebResponse) {
                     Console.WriteLine("Update needed for {0}", filename);
-
-                    if(File.Exists(String.Format("{0}\\{1}", Environment.CurrentDirectory, filename))) {
-                        File.Delete(String.Format("{0}\\{1}", Environment.CurrentDirectory, filename));
-                    }
-
                     DownloadFile(filename);
                 }
-            } catch {
+            } catch(WebException ex) when((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotModified) {
                 Console.WriteLine("No update needed for {0}", filename);
             }
         }
@@ -90,10 +93,11 @@ namespace Asgard2Updater {
             Console.WriteLine("Downloading file: {0}", filename);
             WebClient wClient = new WebClient();
             try {
+                wClient.DownloadFile(String.Format("http://www.downloads.example/downloads/asgard3/{0}",filename), String.Format("{0}\\{1}.part",Environment.CurrentDirectory,filename));
                 File.Delete(String.Format("{0}\\{1}", Environment.CurrentDirectory, filename));
-                wClient.DownloadFile(String.Format("http://www.downloads.example/downloads/asgard3/{0}",filename), String.Format("{0}\\{1}",Environment.CurrentDirectory,filename));
+                File.Move(String.Format("{0}\\{1}.part", Environment.CurrentDirectory, filename), String.Format("{0}\\{1}", Environment.CurrentDirectory, filename));
             } catch(WebException ex) {
-                Console.WriteLine("ERROR: Downloading File http://www.downloads.example/downloads/asgard3/{0}, Information: {1}", filename, ex.Source);
+                Console.WriteLine("ERROR: Downloading File http://www.downloads.example/downloads/asgard3/{0}, Information: {1}", filename, ex.Message);
                 updateTimer.Start();
             }
         }
