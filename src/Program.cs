@@ -79,7 +79,7 @@ namespace Asgard2Updater {
                 request.Method = "GET";
                 request.IfModifiedSince = LocalDateTime;
 
-                using(HttpWebResponse response = request.GetResponse() as HttpWebResponse) {
+                using(request.GetResponse()) {
                     Console.WriteLine("Update needed for {0}", filename);
                     DownloadFile(filename);
                 }
