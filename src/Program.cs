@@ -92,10 +92,11 @@ namespace Asgard2Updater {
 
             Console.WriteLine("Downloading file: {0}", filename);
             WebClient wClient = new WebClient();
+            string localfile = String.Format("{0}\\{1}", Environment.CurrentDirectory, filename);
             try {
-                wClient.DownloadFile(String.Format("http://www.downloads.example/downloads/asgard3/{0}",filename), String.Format("{0}\\{1}.part",Environment.CurrentDirectory,filename));
-                File.Delete(String.Format("{0}\\{1}", Environment.CurrentDirectory, filename));
-                File.Move(String.Format("{0}\\{1}.part", Environment.CurrentDirectory, filename), String.Format("{0}\\{1}", Environment.CurrentDirectory, filename));
+                wClient.DownloadFile(String.Format("http://www.downloads.example/downloads/asgard3/{0}",filename), localfile + ".part");
+                File.Delete(localfile);
+                File.Move(localfile + ".part", localfile);
             } catch(WebException ex) {
                 Console.WriteLine("ERROR: Downloading File http://www.downloads.example/downloads/asgard3/{0}, Information: {1}", filename, ex.Message);
                 updateTimer.Start();
